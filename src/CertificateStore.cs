@@ -60,16 +60,15 @@ namespace App.Certificates
                         foreach (string subjectPart in subjectParts)
                         {
                             string trimmed = subjectPart.TrimStart();
-                            if (trimmed.ToUpper().Contains("CN"))
+                            if (trimmed.ToUpper().StartsWith("CN"))
                             {
-                                // Drops a three-character prefix such as "CN=": "CN=Test User"
-                                // gives "Test User". A later matching part overwrites an earlier
-                                // one.
+                                // Drops the three-character prefix "CN=": "CN=Test User" gives
+                                // "Test User". A later CN part overwrites an earlier one.
                                 dn = trimmed.Remove(0, 3);
                             }
                             if (trimmed.ToUpper().StartsWith("UID"))
                             {
-                                loginId = trimmed.Remove(0, 2);
+                                loginId = trimmed.Remove(0, 4);
                             }
                         }
                         var trimmedIssuerPart = "";
@@ -86,7 +85,7 @@ namespace App.Certificates
                                 }
                             }
                         }
-                        row[issuerCommonName] = store.Certificates[j].NotAfter.ToString("yyyy/MM/dd HH:mm:ss");
+                        row[expirationDateColumn] = store.Certificates[j].NotAfter.ToString("yyyy/MM/dd HH:mm:ss");
                         row[commonNameColumn] = dn;
                         row["Type"] = loginId;
                         row[StringTable.ReadString(766)] = issuer;

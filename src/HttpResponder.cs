@@ -48,6 +48,7 @@ namespace App.Certificates
             System.IO.MemoryStream ms = new System.IO.MemoryStream();
             image.Save(ms, image.RawFormat);
             ms.WriteTo(response.OutputStream);
+            response.OutputStream.Close();
         }
 
         internal bool WriteResponse(string text, bool writeJsonContent)

@@ -57,7 +57,7 @@ namespace App.Certificates
         {
             this.responder = responder;
             this.requestDuClient = requestDuClient;
-            URLParams = CollectionsParam(requestDuClient.Url.Query);
+            URLParams = CollectionsParam(requestDuClient.Url.Query.TrimStart('?'));
             bodyParams = CollectionsParam(GetRequestBody());
             Intialize_bodyVariables();
         }

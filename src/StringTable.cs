@@ -10,7 +10,7 @@ namespace App.Certificates
         {
             if (stringData == null)
             {
-                string resourceName = "SXRpZGFTaWduQ2xpZW50JA==";
+                string resourceName = "V2ViU2lnbi5TdHJpbmdUYWJsZQ==";
                 byte[] nameBytes = System.Convert.FromBase64String(resourceName);
                 resourceName = System.Text.Encoding.UTF8.GetString(nameBytes, 0, nameBytes.Length);
                 System.IO.Stream stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName);

@@ -67,7 +67,7 @@ namespace Velvetra.Dordelin.WebSign
                 Application.SetCompatibleTextRenderingDefault(false);
 
                 Uri myUri = new Uri(args[0]);
-                language = HttpUtility.ParseQueryString(myUri.PathAndQuery).Get("lang");
+                language = HttpUtility.ParseQueryString(myUri.Query).Get("lang");
                 if (language == null || language.ToLower() == "ar")
                     language = "ar";
                 else
