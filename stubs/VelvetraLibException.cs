@@ -48,7 +48,7 @@ namespace Velvetra.Dordelin.Commons
         public static Dictionary<int, string> ExceptionFileParser(string text)
         {
             var messages = new Dictionary<int, string>();
-            foreach (string line in (text ?? "").Split('\n'))
+            foreach (string line in text.Split('\n'))
             {
                 int separator = line.IndexOf('=');
                 int code;
@@ -63,7 +63,7 @@ namespace Velvetra.Dordelin.Commons
         public static string SearchExceptionList(short errorCode, Dictionary<int, string> messages)
         {
             string message;
-            if (messages != null && messages.TryGetValue(errorCode, out message))
+            if (messages.TryGetValue(errorCode, out message))
             {
                 return message;
             }
