@@ -94,7 +94,7 @@ namespace signsrv.Tests
         /// <summary>The error reply's code and message.</summary>
         internal static string[] Error(string reply)
         {
-            string text = Encoding.UTF8.GetString(Convert.FromBase64String(Unwrap(reply, 3136).Replace('-', '+').Replace('_', '/')));
+            string text = Base64Helper.DecodeBase64ToText(Unwrap(reply, 3136));
             return text.Split(new[] { S(1) }, 2, StringSplitOptions.None).Select(part => part.Trim()).ToArray();
         }
 
