@@ -93,9 +93,17 @@ namespace App.Certificates
 			{
 				return;
 			}
-			// EndGetContext is outside the try, so if it throws, no reply is sent and no next
-			// accept is started.
-			HttpListenerContext httpListenerContext = this.listener.EndGetContext(result);
+			// A connection the client aborted has no request to answer; only the next accept is started.
+			HttpListenerContext httpListenerContext;
+			try
+			{
+				httpListenerContext = this.listener.EndGetContext(result);
+			}
+			catch (HttpListenerException)
+			{
+				this.listener.BeginGetContext(new AsyncCallback(this.HandleRequest), null);
+				return;
+			}
 			try
 			{
 				// The responder is replaced per request so the catch blocks reply to this

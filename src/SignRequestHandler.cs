@@ -868,19 +868,23 @@ namespace App.Certificates
         #region ByteHashFunction
         private byte[] ComputeSha256Hash(byte[] rawData)
         {
-            SHA256 sha256Hash = SHA256.Create();
-            byte[] Messagebytes = sha256Hash.ComputeHash(rawData, 0, rawData.Length);
-            return Messagebytes;
+            using (SHA256 sha256Hash = SHA256.Create())
+            {
+                byte[] Messagebytes = sha256Hash.ComputeHash(rawData, 0, rawData.Length);
+                return Messagebytes;
+            }
         }
         #endregion
 
         private string ReadRegistryValue()
         {
-            RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
-            key = key.OpenSubKey(StringTable.ReadString(490) + 26.ToString());
-            if (key != null)
+            using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
+            using (RegistryKey key = baseKey.OpenSubKey(StringTable.ReadString(490) + 26.ToString()))
             {
-                return key.GetValue(StringTable.ReadString(521)).ToString();
+                if (key != null)
+                {
+                    return key.GetValue(StringTable.ReadString(521)).ToString();
+                }
             }
             return "";
         }

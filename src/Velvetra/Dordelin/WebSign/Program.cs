@@ -104,6 +104,7 @@ namespace Velvetra.Dordelin.WebSign
             logger.Info("Service started");
             mainform = new TimerForm();
             var dialogResult1 = mainform.ShowDialog();
+            GC.KeepAlive(mutex);
 
         }
 
@@ -153,8 +154,11 @@ namespace Velvetra.Dordelin.WebSign
 
         private static void OnPowerModeChanged(object sender, PowerModeChangedEventArgs e)
         {
-            Environment.Exit(Environment.ExitCode);
-            Process.GetCurrentProcess().Kill();
+            if (e.Mode == PowerModes.Suspend)
+            {
+                Environment.Exit(Environment.ExitCode);
+                Process.GetCurrentProcess().Kill();
+            }
         }
     }
 }
