@@ -42,7 +42,7 @@ namespace App.Certificates
 				this.listener.Prefixes.Add(prefix);
 				this.listener.Start();
 				// Only the first accept starts here; HandleRequest starts each later one.
-				IAsyncResult asyncResult = this.listener.BeginGetContext(new AsyncCallback(this.HandleRequest), null);
+				this.listener.BeginGetContext(new AsyncCallback(this.HandleRequest), null);
 			}
 			catch (CertificateVerificationException certificateVerificationException)
 			{
@@ -59,13 +59,13 @@ namespace App.Certificates
 			}
 			catch (VelvetraLibException velvetraLibException)
 			{
-				string message1 = null;
-				Exception originalException1 = velvetraLibException.GetOriginalException();
-				if (originalException1 != null)
+				string message = null;
+				Exception originalException = velvetraLibException.GetOriginalException();
+				if (originalException != null)
 				{
-					message1 = originalException1.Message;
+					message = originalException.Message;
 				}
-				this.responder.RespondWithEncoded(string.Concat(velvetraLibException.GetErrorCode().ToString(), StringTable.ReadString(1), velvetraLibException.GetUserMessage(Program.language), StringTable.ReadString(4), message1).Trim());
+				this.responder.RespondWithEncoded(string.Concat(velvetraLibException.GetErrorCode().ToString(), StringTable.ReadString(1), velvetraLibException.GetUserMessage(Program.language), StringTable.ReadString(4), message).Trim());
 			}
 			catch (HttpListenerException httpListenerException)
 			{
@@ -78,7 +78,7 @@ namespace App.Certificates
 			catch (Exception exception)
 			{
 				// Any other startup failure is shown in a dialog before the process exits.
-				DialogResult dialogResult = MessageBox.Show(exception.Message, Program.ErrorTitle(), MessageBoxButtons.OK, MessageBoxIcon.Hand);
+				MessageBox.Show(exception.Message, Program.ErrorTitle(), MessageBoxButtons.OK, MessageBoxIcon.Hand);
 				currentClassLogger.Info(exception.Message);
 				Environment.Exit(Environment.ExitCode);
 				Process.GetCurrentProcess().Kill();
@@ -133,18 +133,18 @@ namespace App.Certificates
 			}
 			catch (VelvetraLibException velvetraLibException)
 			{
-				NLog.Logger logger1 = LogManager.GetCurrentClassLogger();
-				logger1.Info(velvetraLibException.Message);
-				logger1.Error(string.Concat(velvetraLibException.GetErrorCode().ToString(), velvetraLibException.Message));
-				string originalMessage1 = string.Empty;
-				Exception originalException1 = velvetraLibException.GetOriginalException();
-				if (originalException1 != null)
+				NLog.Logger logger = LogManager.GetCurrentClassLogger();
+				logger.Info(velvetraLibException.Message);
+				logger.Error(string.Concat(velvetraLibException.GetErrorCode().ToString(), velvetraLibException.Message));
+				string originalMessage = string.Empty;
+				Exception originalException = velvetraLibException.GetOriginalException();
+				if (originalException != null)
 				{
-					originalMessage1 = originalException1.Message;
+					originalMessage = originalException.Message;
 				}
 				// Only code 5004 with either marker text in the inner message gets the fixed plain
 				// response; every other library error takes the coded path.
-				if (((originalMessage1.Contains(StringTable.ReadString(19)) ? false : !originalMessage1.Contains(StringTable.ReadString(38)))) || velvetraLibException.GetErrorCode() != 5004)
+				if ((!originalMessage.Contains(StringTable.ReadString(19)) && !originalMessage.Contains(StringTable.ReadString(38))) || velvetraLibException.GetErrorCode() != 5004)
 				{
 					// With no responder to reply through, the error is shown in a dialog and the
 					// process exits.
@@ -166,9 +166,9 @@ namespace App.Certificates
 			}
 			catch (Exception exception)
 			{
-				NLog.Logger logger2 = LogManager.GetCurrentClassLogger();
-				logger2.Info(exception.Message);
-				logger2.Error(exception.Message);
+				NLog.Logger logger = LogManager.GetCurrentClassLogger();
+				logger.Info(exception.Message);
+				logger.Error(exception.Message);
 				// A library exception wrapped in another exception is unwrapped so the client
 				// still gets its code and localized message.
 				if (!(exception.InnerException is VelvetraLibException))
@@ -178,11 +178,11 @@ namespace App.Certificates
 				else
 				{
 					VelvetraLibException innerException = (VelvetraLibException)exception.InnerException;
-					string originalMessage2 = string.Empty;
-					Exception originalException2 = innerException.GetOriginalException();
-					if (originalException2 != null)
+					string originalMessage = string.Empty;
+					Exception originalException = innerException.GetOriginalException();
+					if (originalException != null)
 					{
-						originalMessage2 = originalException2.Message;
+						originalMessage = originalException.Message;
 					}
 					this.responder.RespondWithEncoded(string.Concat(innerException.GetErrorCode().ToString(), StringTable.ReadString(1), innerException.GetUserMessage(Program.language), StringTable.ReadString(4)));
 				}
@@ -190,7 +190,7 @@ namespace App.Certificates
 			finally
 			{
 				// Starting the next accept in finally keeps serving after every handled error.
-				IAsyncResult asyncResult = this.listener.BeginGetContext(new AsyncCallback(this.HandleRequest), null);
+				this.listener.BeginGetContext(new AsyncCallback(this.HandleRequest), null);
 			}
 		}
 	}

@@ -50,9 +50,9 @@ namespace Velvetra.Dordelin.WebSign
             {
                 return;
             }
-            bool createdOrOpened;
-            var mutex = new Mutex(true, appName, out createdOrOpened);
-            if (!createdOrOpened)
+            bool createdNew;
+            var mutex = new Mutex(true, appName, out createdNew);
+            if (!createdNew)
             {
                 //Can't create the mutex; must be running
                 return;
@@ -73,7 +73,7 @@ namespace Velvetra.Dordelin.WebSign
                 else
                     language = "en";
 
-                ListenerController wcs = new ListenerController(port);
+                new ListenerController(port);
                 
                 SystemEvents.PowerModeChanged += OnPowerModeChanged;
             }
@@ -95,7 +95,7 @@ namespace Velvetra.Dordelin.WebSign
                  
                 else
                 {
-                    var dialogResult = MessageBox.Show(ee.Message, ErrorTitle(), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    MessageBox.Show(ee.Message, ErrorTitle(), MessageBoxButtons.OK, MessageBoxIcon.Error);
                     Console.WriteLine(ee.Message);
                 }
                 Environment.Exit(Environment.ExitCode);
@@ -103,7 +103,7 @@ namespace Velvetra.Dordelin.WebSign
             }
             logger.Info("Service started");
             mainform = new TimerForm();
-            var dialogResult1 = mainform.ShowDialog();
+            mainform.ShowDialog();
             GC.KeepAlive(mutex);
 
         }
