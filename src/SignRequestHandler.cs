@@ -33,7 +33,7 @@ namespace App.Certificates
         private byte[] messageDigest;
         private byte[] donneesAsigner;
         private string Base64Data;
-        private string signatureAlorithim;
+        private string signatureAlgorithm;
         private string certificateThumbprint;
         private string method;
         private string appId;
@@ -57,12 +57,12 @@ namespace App.Certificates
         {
             this.responder = responder;
             this.requestDuClient = requestDuClient;
-            URLParams = CollectionsParam(requestDuClient.Url.Query.TrimStart('?'));
-            bodyParams = CollectionsParam(GetRequestBody());
-            Intialize_bodyVariables();
+            URLParams = ParseParameters(requestDuClient.Url.Query.TrimStart('?'));
+            bodyParams = ParseParameters(GetRequestBody());
+            InitializeBodyVariables();
         }
 
-        private void Intialize_bodyVariables()
+        private void InitializeBodyVariables()
         {
             try
             {
@@ -115,7 +115,7 @@ namespace App.Certificates
                 {
                     if (bodyParams[StringTable.ReadString(948)].Length < 500)
                     {
-                        signatureAlorithim = Base64Helper.DecodeBase64ToText(bodyParams[StringTable.ReadString(948)]);
+                        signatureAlgorithm = Base64Helper.DecodeBase64ToText(bodyParams[StringTable.ReadString(948)]);
                     }
                 }
                 catch (Exception)
@@ -179,9 +179,7 @@ namespace App.Certificates
                 }
                 string challenge = "";
                 string header = new UriBuilder(requestDuClient.Headers[StringTable.ReadString(164)]).Host;
-                bool flag;
-                string text = method;
-                if (text == StringTable.ReadString(1152))
+                if (method == StringTable.ReadString(1152))
                 {
                     if (!Velvetra.Dordelin.WebSign.Program.LicenseChecker.allowLicense(header))
                     {
@@ -189,49 +187,49 @@ namespace App.Certificates
                     }
                     responder.RespondWithText(GetStatus());
                 }
-                else if (text == StringTable.ReadString(1167))
+                else if (method == StringTable.ReadString(1167))
                 {
                     responder.RespondWithText(Base64Helper.EncodeUrlSafeBase64(StringTable.ReadString(1257)));
                     Process.GetCurrentProcess().Kill();
                 }
-                else if (text == StringTable.ReadString(1176))
+                else if (method == StringTable.ReadString(1176))
                 {
                     logger.Info(StringTable.ReadString(1260));
                     if (!Velvetra.Dordelin.WebSign.Program.LicenseChecker.allowLicense(header))
                     {
                         Velvetra.Dordelin.WebSign.Program.LicenseChecker.sendLicenseToClient(requestDuClient);
                     }
-                    responder.RespondWithText(getSignedDataOld());
+                    responder.RespondWithText(GetCertificateList());
                     logger.Info(StringTable.ReadString(1317));
                 }
-                else if (text == StringTable.ReadString(1187))
+                else if (method == StringTable.ReadString(1187))
                 {
                     challenge = Velvetra.Dordelin.WebSign.Program.LicenseChecker.getLicenseChallenge(requestDuClient);
                     responder.RespondWithBytes(Sign(challenge));
                 }
-                else if (text == StringTable.ReadString(1196))
+                else if (method == StringTable.ReadString(1196))
                 {
                     challenge = Velvetra.Dordelin.WebSign.Program.LicenseChecker.getLicenseChallenge(requestDuClient);
                     responder.RespondWithBytes(Login(challenge));
                 }
-                else if (text == StringTable.ReadString(521))
+                else if (method == StringTable.ReadString(521))
                 {
                     responder.RespondWithText(ReadRegistryValue());
                 }
-                else if (text == StringTable.ReadString(1207))
+                else if (method == StringTable.ReadString(1207))
                 {
                     if (!Velvetra.Dordelin.WebSign.Program.LicenseChecker.allowLicense(header))
                     {
                         Velvetra.Dordelin.WebSign.Program.LicenseChecker.sendLicenseToClient(requestDuClient);
                     }
-                    flag = VerifySignatures();
-                    if (!flag)
+                    bool hashesMatch = VerifySignatures();
+                    if (!hashesMatch)
                     {
                         throw new ListenerException(1042, null);
                     }
-                    responder.RespondWithBoolean(flag);
+                    responder.RespondWithBoolean(hashesMatch);
                 }
-                else if (text == StringTable.ReadString(1240))
+                else if (method == StringTable.ReadString(1240))
                 {
                     if (!Velvetra.Dordelin.WebSign.Program.LicenseChecker.allowLicense(header))
                     {
@@ -259,7 +257,7 @@ namespace App.Certificates
             return StringTable.ReadString(1433);
         }
 
-        private static NameValueCollection CollectionsParam(string rawParams)
+        private static NameValueCollection ParseParameters(string rawParams)
         {
             NameValueCollection parameters = new NameValueCollection();
             if (!string.IsNullOrEmpty(rawParams))
@@ -282,11 +280,11 @@ namespace App.Certificates
             string body = string.Empty;
             if (requestDuClient.HasEntityBody)
             {
-                System.IO.Stream body_ = requestDuClient.InputStream;
+                System.IO.Stream bodyStream = requestDuClient.InputStream;
                 System.Text.Encoding encoding = requestDuClient.ContentEncoding;
-                System.IO.StreamReader reader = new System.IO.StreamReader(body_, encoding);
+                System.IO.StreamReader reader = new System.IO.StreamReader(bodyStream, encoding);
                 body = reader.ReadToEnd();
-                body_.Close();
+                bodyStream.Close();
                 reader.Close();
             }
             return body;
@@ -299,8 +297,7 @@ namespace App.Certificates
                 throw new ListenerException(1022, null);
             }
 
-            X509Certificate2 loginCertificate = null;
-            loginCertificate = CertificateStore.FindCertificateByThumbprint(certificateThumbprint);
+            X509Certificate2 loginCertificate = CertificateStore.FindCertificateByThumbprint(certificateThumbprint);
 
             if (loginCertificate == null)
             {
@@ -362,8 +359,7 @@ namespace App.Certificates
             {
                 throw new ListenerException(1022, null);
             }
-            X509Certificate2 signatureCertificate = null;
-            signatureCertificate = CertificateStore.FindCertificateByThumbprint(certificateThumbprint);
+            X509Certificate2 signatureCertificate = CertificateStore.FindCertificateByThumbprint(certificateThumbprint);
             if (signatureCertificate == null)
             {
                 throw new ListenerException(1032, null);
@@ -431,11 +427,11 @@ namespace App.Certificates
                     {
                         throw new ListenerException(1003, null);
                     }
-                    if (signatureAlorithim == null || signatureAlorithim == "")
+                    if (signatureAlgorithm == null || signatureAlgorithm == "")
                     {
                         throw new ListenerException(1004, null);
                     }
-                    if (signatureAlorithim.ToLower().EndsWith(StringTable.ReadString(1535)))
+                    if (signatureAlgorithm.ToLower().EndsWith(StringTable.ReadString(1535)))
                     {
                         throw new ListenerException(1008, null);
                     }
@@ -459,17 +455,17 @@ namespace App.Certificates
                         if (signModeEncription && canSignWithSha2 && !SignInSandBox && !SignerPourAdobe)
                         {
                             signatureData = new Velvetra.Dordelin.Signature.Signer().SignHash(messageDigest, signatureCertificate, DateTime.UtcNow,
-                            signatureAlorithim, false, false, certificatePin, false);
+                            signatureAlgorithm, false, false, certificatePin, false);
                             return signatureData;
                         }
                         if (signModeEncription && canSignWithSha3 && SignInSandBox)
                         {
-                            signatureData = new Velvetra.Dordelin.Signature.Signer().SignHash(messageDigest, signatureCertificate, DateTime.UtcNow, signatureAlorithim, SignInSandBox, SignerPourAdobe || SignInSandBox, certificatePin, false);
+                            signatureData = new Velvetra.Dordelin.Signature.Signer().SignHash(messageDigest, signatureCertificate, DateTime.UtcNow, signatureAlgorithm, SignInSandBox, SignerPourAdobe || SignInSandBox, certificatePin, false);
                             return signatureData;
                         }
                         if (signModeEncription && canSignWithSha1 && SignerPourAdobe)
                         {
-                            signatureData = new Velvetra.Dordelin.Signature.Signer().SignHash(messageDigest, signatureCertificate, DateTime.UtcNow, signatureAlorithim, false, SignerPourAdobe, certificatePin, false);
+                            signatureData = new Velvetra.Dordelin.Signature.Signer().SignHash(messageDigest, signatureCertificate, DateTime.UtcNow, signatureAlgorithm, false, SignerPourAdobe, certificatePin, false);
                             return signatureData;
                         }
                         throw new ListenerException(1044, null);
@@ -580,7 +576,7 @@ namespace App.Certificates
                                         string sProperty = jProperty.Name;
                                         if (sProperty == StringTable.ReadString(913))
                                         {
-                                            byte[] _data = Base64Helper.DecodeBase64(((object)jProperty.Value).ToString());
+                                            byte[] _data = Base64Helper.DecodeBase64(jProperty.Value.ToString());
                                             if (json_list.Children<JObject>().Count() == index)
                                             {
                                                 first_check = false;
@@ -588,7 +584,7 @@ namespace App.Certificates
                                             signatureData = new Velvetra.Dordelin.Signature.Signer().SignHash(_data, signatureCertificate,
                                                 DateTime.UtcNow, null, SignInSandBox,
                                                 SignerPourAdobe || SignInSandBox, certificatePin, first_check);
-                                            map.Hash = ((object)jProperty.Value).ToString();
+                                            map.Hash = jProperty.Value.ToString();
                                             map.Signature = Convert.ToBase64String(signatureData);
                                             res.Add(map);
                                         }
@@ -642,7 +638,7 @@ namespace App.Certificates
             return null;
         }
 
-        private string getSignedDataOld()
+        private string GetCertificateList()
         {
             JavaScriptSerializer serializer = new JavaScriptSerializer();
             List<Dictionary<string, object>> rows = new List<Dictionary<string, object>>();
@@ -689,34 +685,34 @@ namespace App.Certificates
 
                 foreach (JObject root in array.Children<JObject>())
                 {
-                    byte[] id2 = null;
+                    byte[] expectedHash = null;
                     byte[] data = null;
                     foreach (JProperty jProperty in root.Properties())
                     {
                         if (jProperty.Name == StringTable.ReadString(913))
                         {
-                            id2 = Base64Helper.DecodeBase64(((object)jProperty.Value).ToString());
+                            expectedHash = Base64Helper.DecodeBase64(jProperty.Value.ToString());
                         }
                         else if (jProperty.Name == StringTable.ReadString(922))
                         {
                             if (validate == StringTable.ReadString(2080))
                             {
-                                if (!IsBase64String(((object)jProperty.Value).ToString()))
+                                if (!IsBase64String(jProperty.Value.ToString()))
                                 {
                                     throw new ListenerException(1045, null);
                                 }
-                                data = Base64Helper.DecodeBase64(((object)jProperty.Value).ToString());
+                                data = Base64Helper.DecodeBase64(jProperty.Value.ToString());
                             }
                             else if (validate == StringTable.ReadString(2113))
                             {
                                 if (jProperty.Name == StringTable.ReadString(922))
                                 {
-                                    if (IsBase64String(((object)jProperty.Value).ToString()))
+                                    if (IsBase64String(jProperty.Value.ToString()))
                                     {
                                         throw new ListenerException(1045, null);
                                     }
 
-                                    data = Base64Helper.DecodeBase64(((object)jProperty.Value).ToString());
+                                    data = Base64Helper.DecodeBase64(jProperty.Value.ToString());
                                     oneFileData = System.Text.Encoding.UTF8.GetString(data);
                                     List<string> matches = GetNumbersOfFiles(oneFileData);
                                     TransactionDetails += GetNumbersofNames(oneFileData, matches);
@@ -724,7 +720,7 @@ namespace App.Certificates
                             }
                         }
                     }
-                    if (!id2.SequenceEqual(ComputeSha256Hash(data)))
+                    if (!expectedHash.SequenceEqual(ComputeSha256Hash(data)))
                     {
                         return false;
                     }
@@ -750,24 +746,24 @@ namespace App.Certificates
 
                 foreach (JObject root in array.Children<JObject>())
                 {
-                    byte[] id21 = null;
+                    byte[] expectedHash = null;
                     byte[] data = null;
                     foreach (JProperty jProperty in root.Properties())
                     {
                         if (jProperty.Name == StringTable.ReadString(913))
                         {
-                            id21 = Base64Helper.DecodeBase64(((object)jProperty.Value).ToString());
+                            expectedHash = Base64Helper.DecodeBase64(jProperty.Value.ToString());
                         }
                         else if (jProperty.Name == StringTable.ReadString(922))
                         {
-                            if (!IsBase64String(((object)jProperty.Value).ToString()))
+                            if (!IsBase64String(jProperty.Value.ToString()))
                             {
                                 throw new ListenerException(1045, null);
                             }
-                            data = Base64Helper.DecodeBase64(((object)jProperty.Value).ToString());
+                            data = Base64Helper.DecodeBase64(jProperty.Value.ToString());
                         }
                     }
-                    if (!id21.SequenceEqual(ComputeSha256Hash(data)))
+                    if (!expectedHash.SequenceEqual(ComputeSha256Hash(data)))
                     {
                         return false;
                     }
@@ -786,43 +782,43 @@ namespace App.Certificates
 
         public string SignAllHashes()
         {
-            string returenJson = null;
+            string documentText = null;
 
             try
             {
                 JArray array = JArray.Parse(Base64Data);
-                string[] dataToSeturn = new string[array.Count];
+                string[] dataToReturn = new string[array.Count];
                 int index = 0;
                 foreach (JObject root in array.Children<JObject>())
                 {
-                    byte[] id2 = null;
+                    byte[] expectedHash = null;
                     byte[] data = null;
                     foreach (JProperty jProperty in root.Properties())
                     {
                         if (jProperty.Name == StringTable.ReadString(913))
                         {
-                            id2 = Base64Helper.DecodeBase64(((object)jProperty.Value).ToString());
+                            expectedHash = Base64Helper.DecodeBase64(jProperty.Value.ToString());
                         }
                         else if (jProperty.Name == StringTable.ReadString(922))
                         {
-                            if (IsBase64String(((object)jProperty.Value).ToString()))
+                            if (IsBase64String(jProperty.Value.ToString()))
                             {
                                 throw new ListenerException(1045, null);
                             }
-                            data = Base64Helper.DecodeBase64(((object)jProperty.Value).ToString());
-                            if (!id2.SequenceEqual(ComputeSha256Hash(data)))
+                            data = Base64Helper.DecodeBase64(jProperty.Value.ToString());
+                            if (!expectedHash.SequenceEqual(ComputeSha256Hash(data)))
                             {
                                 throw new ListenerException(1048, null);
                             }
-                            returenJson = Encoding.UTF8.GetString(data);
-                            List<string> matches = GetNumbersOfFiles(returenJson);
-                            dataToSeturn[index] = GetNumbersofNames(returenJson, matches);
+                            documentText = Encoding.UTF8.GetString(data);
+                            List<string> matches = GetNumbersOfFiles(documentText);
+                            dataToReturn[index] = GetNumbersofNames(documentText, matches);
                             index++;
                         }
                     }
                 }
 
-                return JsonConvert.SerializeObject(dataToSeturn);
+                return JsonConvert.SerializeObject(dataToReturn);
             }
             catch (VelvetraLibException)
             {
