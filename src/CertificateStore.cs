@@ -25,11 +25,11 @@ namespace App.Certificates
         {
             DataRow row;
             var dataTable = new DataTable();
-            DataColumn col0 = dataTable.Columns.Add("URL");
-            DataColumn col1 = dataTable.Columns.Add("ID");
+            DataColumn urlColumn = dataTable.Columns.Add("URL");
+            DataColumn idColumn = dataTable.Columns.Add("ID");
             var commonNameColumn = dataTable.Columns.Add("CommonName");
             var expirationDateColumn = dataTable.Columns.Add("ExpirationDate");
-            var issuerCommonName = dataTable.Columns.Add("IssuerCommonName");
+            var issuerCommonNameColumn = dataTable.Columns.Add("IssuerCommonName");
             dataTable.Columns.Add("Type");
             DataColumn onlyAdesRelatedColumn = dataTable.Columns.Add("OnlyADES");
             try
@@ -45,7 +45,7 @@ namespace App.Certificates
                     // Only certificates with a private key get a row and a list entry.
                     if (store.Certificates[j].HasPrivateKey)
                     {
-                        string dn = "";
+                        string commonName = "";
                         string issuer = "";
                         string loginId = "";
                         string onlyadesrelated = GetAdesMatch(store.Certificates[j].Subject);
@@ -53,8 +53,8 @@ namespace App.Certificates
                         // ID is the index in the store, not in LoadedCertificates. For example, if
                         // store entry 0 has no private key, the first row has ID "1" but is
                         // LoadedCertificates[0].
-                        row[col1] = j.ToString();
-                        row[col0] = store.Certificates[j].Thumbprint;
+                        row[idColumn] = j.ToString();
+                        row[urlColumn] = store.Certificates[j].Thumbprint;
                         LoadedCertificates.Add(store.Certificates[j]);
                         string[] subjectParts = store.Certificates[j].Subject.Split(',');
                         foreach (string subjectPart in subjectParts)
@@ -64,7 +64,7 @@ namespace App.Certificates
                             {
                                 // Drops the three-character prefix "CN=": "CN=Test User" gives
                                 // "Test User". A later CN part overwrites an earlier one.
-                                dn = trimmed.Remove(0, 3);
+                                commonName = trimmed.Remove(0, 3);
                             }
                             if (trimmed.ToUpper().StartsWith("UID"))
                             {
@@ -86,7 +86,7 @@ namespace App.Certificates
                             }
                         }
                         row[expirationDateColumn] = store.Certificates[j].NotAfter.ToString("yyyy/MM/dd HH:mm:ss");
-                        row[commonNameColumn] = dn;
+                        row[commonNameColumn] = commonName;
                         row["Type"] = loginId;
                         row[StringTable.ReadString(766)] = issuer;
                         row[onlyAdesRelatedColumn] = onlyadesrelated;
@@ -98,9 +98,9 @@ namespace App.Certificates
             catch (Exception)
             {
                 row = dataTable.NewRow();
-                row[col1] = 0;
-                row[col0] = "";
-                row[issuerCommonName] = "";
+                row[idColumn] = 0;
+                row[urlColumn] = "";
+                row[issuerCommonNameColumn] = "";
                 row[commonNameColumn] = "";
                 row["Type"] = "";
                 row[expirationDateColumn] = "";
@@ -135,11 +135,11 @@ namespace App.Certificates
         {
             var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadOnly);
-            X509Certificate2Enumerator storeenu = store.Certificates.GetEnumerator();
+            X509Certificate2Enumerator storeEnumerator = store.Certificates.GetEnumerator();
 
-            while (storeenu.MoveNext())
+            while (storeEnumerator.MoveNext())
             {
-                X509Certificate2 x509Certificate2 = storeenu.Current;
+                X509Certificate2 x509Certificate2 = storeEnumerator.Current;
                 // Ordinal, case-sensitive comparison against the store's uppercase hex thumbprint.
                 // Returns the first match, or null.
                 if (x509Certificate2.Thumbprint == thumbprint)

@@ -78,8 +78,8 @@ namespace App.Certificates
 
         internal bool RespondWithEncoded(string value)
         {
-            string certificate = Base64Helper.EncodeUrlSafeBase64(value);
-            string json = StringTable.ReadString(3136) + certificate + StringTable.ReadString(3067);
+            string encoded = Base64Helper.EncodeUrlSafeBase64(value);
+            string json = StringTable.ReadString(3136) + encoded + StringTable.ReadString(3067);
             return WriteResponse(json, false);
         }
     }
